@@ -8,12 +8,12 @@ public static partial class LocalPaths
     /// Accepts ".png" or "*.png" with 1 to 12 letters or digits; patterns like "*.*" or "png" are
     /// rejected.
     /// </summary>
-    [GeneratedRegex(@"^\*?\.[a-zA-Z0-9]{1,12}$")] private static partial Regex ExtensionPattern();
+    private static Regex ExtensionPattern() => new(@"^\*?\.[a-zA-Z0-9]{1,12}$");
 
     public static string[] Extensions(string filter)
     {
         if (string.IsNullOrWhiteSpace(filter)) { return []; }
-        var patterns = filter.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var patterns = filter.Split([';', ',']).Select(e => e.Trim()).Where(e => e.Length > 0).ToArray();
         // More than 32 entries, or a filter made only of separators, is rejected outright.
         if (patterns.Length > 32 || patterns.Length == 0 || patterns.Any(e => !ExtensionPattern().IsMatch(e)))
         { throw new InvalidDataException("Use extensions such as .png;.jpg or *.txt, separated by semicolons."); }
