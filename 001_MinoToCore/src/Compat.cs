@@ -55,6 +55,8 @@ public static class Net48Compat
     extension<TKey, TValue>(Dictionary<TKey, TValue> dictionary)
     {
         public TValue? GetValueOrDefault(TKey key) => dictionary.TryGetValue(key, out var value) ? value : default;
+        public TValue GetValueOrDefault(TKey key, TValue defaultValue) => dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+        public bool Remove(TKey key, out TValue value) => dictionary.TryGetValue(key, out value!) && dictionary.Remove(key);
     }
 
     extension<T>(IEnumerable<T> source)

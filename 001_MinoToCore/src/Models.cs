@@ -37,7 +37,7 @@ public sealed class Layout
     public string AccentColor { get; set; } = "#3763F5";
 
     /// <summary>Ordered accent colors. The first color remains AccentColor for compatibility.</summary>
-    public List<string> ColorPalette { get; set; } = [];
+    public List<string> ColorPalette { get; set; } = ["#3763F5"];
 
     /// <summary>Small embedded logo data URL shown beside app elements.</summary>
     public string? LogoDataUrl { get; set; }

@@ -14,7 +14,7 @@ public sealed class SavedState
     public Layout Layout { get; set; } = new();
     public HashSet<string> NativeInputs { get; set; } = [];
     public InputFamily? InputFamily { get; set; }
-    public HashSet<string> WidgetIds { get; set; } = [];
+    public HashSet<string>? WidgetIds { get; set; }
     public object? Value { get; set; }
     public bool HasValue { get; set; }
     public string? SelectionKey { get; set; }
