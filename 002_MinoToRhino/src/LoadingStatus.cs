@@ -29,7 +29,8 @@ internal sealed class LoadingStatus : System.Windows.Forms.Label
             if (IsLoading && Visible) Invalidate();
         };
         // If the system setting cannot be read, animation stays on.
-        animate = !SystemParametersInfo(0x1042, 0, out var animations, 0) || animations;
+        try { animate = !SystemParametersInfo(0x1042, 0, out var animations, 0) || animations; }
+        catch (TypeLoadException) { animate = true; }
     }
 
     private void UpdateTimer()

@@ -85,7 +85,7 @@ public sealed class Plugin : PlugIn
     }
 }
 
-public sealed class OpenCommand : Command
+public sealed class OpenCommand : global::Rhino.Commands.Command
 {
     public override string EnglishName => "EldatoMinoTo";
 

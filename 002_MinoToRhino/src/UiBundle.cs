@@ -6,7 +6,7 @@ namespace MinoTo.Rhino;
 
 static class UiBundle
 {
-    internal static (string cache, string key) Prepare(string source, string cache)
+    internal static (string Path, string Revision) Prepare(string source, string cache)
     {
         var files = Directory.GetFiles(source, "*", SearchOption.AllDirectories)
             .OrderBy(p => Path.GetRelativePath(source,p), StringComparer.Ordinal).ToArray();

@@ -726,7 +726,7 @@ public static class Session {
                 if (Components.FirstOrDefault(c => c.InstanceGuid.ToString() == r.Command.ComponentId) != r.Component) return;
                 ResolveImageAsset(r.Component, r.Index, r.Version, r.Expanded);
                 HostLink.Publish(Json.Write(new { type = "galleryAsset", messageId = r.Command.MessageId,
-                    protocol = 1, session, generation, componentId = r.Command.ComponentId,
+                    protocolVersion = 1, sessionId = session, generation, componentId = r.Command.ComponentId,
                     version = r.Version, index = r.Index, expanded = r.Expanded,
                     requestId = r.Command.Payload.GetProperty("requestId").GetString(), data }));
             } catch {
