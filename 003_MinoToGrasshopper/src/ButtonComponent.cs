@@ -15,7 +15,7 @@ public sealed class ButtonComponent:WidgetComponent{
  /// <summary>
  /// With child views the count is the total across all children; otherwise only this view's count.
  /// </summary>
- public long Count=>View.Children is{}children?children.Sum(c=>counts.GetValueOrDefault(c.Id)):counts.GetValueOrDefault(View.Id);
+ public long Count=>View.Children is{Count:>0}children?children.Sum(c=>counts.GetValueOrDefault(c.Id)):counts.GetValueOrDefault(View.Id);
  protected override void RegisterInputParams(GH_InputParamManager p)=>Common(p);
  protected override void RegisterOutputParams(GH_OutputParamManager p){
   p.AddBooleanParameter("Pulse","P","True for one Grasshopper solution after a click, then false again.",GH_ParamAccess.item);

@@ -46,7 +46,7 @@ public abstract class PathPickerComponent : WidgetComponent
             // set.
             LocalPaths.Extensions(filter);
             // A path stored by the picker takes precedence over the default path input.
-            if (State is not null) path = Values.Unbox(State) as string ?? "";
+            if (State.HasValue) path = Values.Unbox(State.Value) as string ?? "";
             path = LocalPaths.Resolve(path, OnPingDocument()?.FilePath);
             if (!Folder) LocalPaths.ValidateExtension(path, filter);
             View.Value = path;
