@@ -36,13 +36,13 @@ public class CoreWebView2
     readonly CoreWebView2Environment environment;
     readonly SynchronizationContext? ui;
     readonly Dictionary<string, string> folders = new(StringComparer.OrdinalIgnoreCase);
-    readonly Queue<bool> popupDecisions = [];
+    readonly Queue<CoreWebView2NewWindowRequestedEventArgs> popupDecisions = [];
     readonly Queue<string> popups = [];
     internal string TargetId, SessionId;
     internal string? Url;
     int windowId, insetWidth, insetHeight;
     string? announced;
-    bool navigated, documentFailed, closed, failed;
+    bool navigated, documentFailed, errorPage, closed, failed;
     CoreWebView2WebErrorStatus? failure;
 
     public CoreWebView2Settings Settings { get; } = new();
@@ -63,14 +63,28 @@ public class CoreWebView2
     internal static async Task<CoreWebView2> Open(CoreWebView2Environment environment)
     {
         var page = new CoreWebView2(environment);
-        var target = await environment.DevTools.Send("Target.createTarget", new { url = "about:blank", newWindow = true }).ConfigureAwait(false);
-        page.TargetId = target.GetProperty("targetId").GetString()!;
+        // The page is a popup window, opened from a short-lived tab: a tabbed window cannot be
+        // narrower than its tab strip, a popup has only a slim address bar.
+        var devTools = environment.DevTools;
+        var opener = (await devTools.Send("Target.createTarget", new { url = "about:blank", newWindow = true }).ConfigureAwait(false)).GetProperty("targetId").GetString();
+        var session = (await devTools.Send("Target.attachToTarget", new { targetId = opener, flatten = true }).ConfigureAwait(false)).GetProperty("sessionId").GetString();
+        var popup = new TaskCompletionSource<string>();
+        void Opened(string method, JsonElement e, string? _)
+        {
+            if (method == "Target.targetCreated" && e.GetProperty("targetInfo").TryGetProperty("openerId", out var id) && id.GetString() == opener)
+                popup.TrySetResult(e.GetProperty("targetInfo").GetProperty("targetId").GetString()!);
+        }
+        devTools.Event += Opened;
+        await devTools.Send("Runtime.evaluate", new { expression = "window.open('about:blank', '', 'popup,noopener,width=400,height=300')" }, session).ConfigureAwait(false);
+        page.TargetId = await popup.Task.ConfigureAwait(false);
+        devTools.Event -= Opened;
+        _ = devTools.Send("Target.closeTarget", new { targetId = opener });
         lock (environment.Pages) environment.Pages.Add(page);
-        var attached = await environment.DevTools.Send("Target.attachToTarget", new { targetId = page.TargetId, flatten = true }).ConfigureAwait(false);
+        var attached = await devTools.Send("Target.attachToTarget", new { targetId = page.TargetId, flatten = true }).ConfigureAwait(false);
         page.SessionId = attached.GetProperty("sessionId").GetString()!;
         await Task.WhenAll(page.Send("Page.enable"), page.Send("Runtime.enable"), page.Send("Runtime.addBinding", new { name = Binding }),
             page.Send("Page.addScriptToEvaluateOnNewDocument", new { source = Script }), page.EnableFetch()).ConfigureAwait(false);
-        var window = await environment.DevTools.Send("Browser.getWindowForTarget", new { targetId = page.TargetId }).ConfigureAwait(false);
+        var window = await devTools.Send("Browser.getWindowForTarget", new { targetId = page.TargetId }).ConfigureAwait(false);
         page.windowId = window.GetProperty("windowId").GetInt32();
         // The window's frame (tab strip, toolbar, borders) is kept off the control, so that only
         // the page lies over it.
@@ -185,7 +199,9 @@ public class CoreWebView2
                 Paused(e);
                 break;
             case "Page.frameNavigated" when !e.GetProperty("frame").TryGetProperty("parentId", out _):
-                Url = e.GetProperty("frame").GetProperty("url").GetString();
+                // An error page keeps the address that failed, as WebView2's Source does.
+                errorPage = e.GetProperty("frame").TryGetProperty("unreachableUrl", out var unreachable);
+                Url = (errorPage ? unreachable : e.GetProperty("frame").GetProperty("url")).GetString();
                 break;
             case "Page.navigatedWithinDocument" when e.GetProperty("frameId").GetString() == TargetId:
                 Url = e.GetProperty("url").GetString();
@@ -193,7 +209,7 @@ public class CoreWebView2
             case "Page.loadEventFired" when navigated:
                 var args = new CoreWebView2NavigationCompletedEventArgs
                 {
-                    IsSuccess = !documentFailed && Url?.StartsWith("chrome-error:") != true,
+                    IsSuccess = !documentFailed && !errorPage,
                     WebErrorStatus = failure ?? CoreWebView2WebErrorStatus.Unknown
                 };
                 Raise(() => NavigationCompleted?.Invoke(this, args));
@@ -207,7 +223,7 @@ public class CoreWebView2
                 Raise(() =>
                 {
                     NewWindowRequested?.Invoke(this, request);
-                    lock (popups) popupDecisions.Enqueue(request.Handled);
+                    lock (popups) popupDecisions.Enqueue(request);
                     ClosePopups();
                 });
                 break;
@@ -222,7 +238,10 @@ public class CoreWebView2
         }
     }
 
-    /// <summary>Pairs each window the page opened with its request; a handled one is closed.</summary>
+    /// <summary>
+    /// Pairs each window the page opened (Chromium opens it as a tab) with its request: a handled
+    /// one is closed, another is moved to a window of its own, as WebView2 opens one.
+    /// </summary>
     void ClosePopups()
     {
         lock (popups)
@@ -230,7 +249,9 @@ public class CoreWebView2
             while (popups.Count > 0 && popupDecisions.Count > 0)
             {
                 var popup = popups.Dequeue();
-                if (popupDecisions.Dequeue()) _ = environment.DevTools.Send("Target.closeTarget", new { targetId = popup });
+                var request = popupDecisions.Dequeue();
+                _ = environment.DevTools.Send("Target.closeTarget", new { targetId = popup });
+                if (!request.Handled) _ = environment.DevTools.Send("Target.createTarget", new { url = request.Uri, newWindow = true });
             }
         }
     }
