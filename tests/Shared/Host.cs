@@ -5,6 +5,9 @@ using System.Text.Json.Nodes;
 using Grasshopper;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Types;
 using MinoTo.Core;
 using MinoTo.Grasshopper;
 
@@ -90,11 +93,86 @@ public sealed class Host : IDisposable
         return Messages.LastOrDefault(m => (string?)m["messageId"] == id);
     }
 
+    /// <summary>The envelope Send builds, for a test that alters it before handing it to Post.</summary>
+    public JsonObject Envelope(string type, IGH_DocumentObject? component, object payload)
+    {
+        var snapshot = Default;
+        return new JsonObject
+        {
+            ["protocolVersion"] = 1, ["messageId"] = Guid.NewGuid().ToString(), ["type"] = type,
+            ["payload"] = JsonSerializer.SerializeToNode(payload), ["componentId"] = component?.InstanceGuid.ToString(),
+            ["sessionId"] = (string?)snapshot["sessionId"], ["generation"] = (long?)snapshot["generation"],
+            ["documentRevision"] = (long?)snapshot["documentRevision"], ["dashboardId"] = (string?)snapshot["dashboardId"],
+        };
+    }
+
+    /// <summary>Sends an envelope into HostLink.Receive, pumps unless told not to, and returns the latest ack for it.</summary>
+    public JsonNode? Post(JsonObject envelope, bool pump = true)
+    {
+        HostLink.Receive!(envelope.ToJsonString());
+        if (pump) Pump();
+        return Acks((string)envelope["messageId"]!).LastOrDefault();
+    }
+
+    public IEnumerable<JsonNode> Acks(string messageId) =>
+        Messages.Where(m => (string?)m["type"] == "ack" && (string?)m["messageId"] == messageId);
+
     public static string Status(JsonNode? ack) => (string?)ack?["status"] ?? "none";
 
     /// <summary>The values of an output port after the last solution, as text.</summary>
     public static string[] Output(GH_Component component, string name) =>
         component.Params.Output.First(p => p.Name == name).VolatileData.AllData(false).Select(g => g?.ToString() ?? "").ToArray();
+
+    /// <summary>
+    /// Internalises values in a component input, one list per branch {0}, {1}, …, and expires the
+    /// component; a hidden widget input is shown first. Pump afterwards to solve.
+    /// </summary>
+    public static void Set(GH_Component component, string input, params object[][] branches)
+    {
+        if (component is WidgetComponent widget) widget.SetInputVisible(input, true);
+        switch (component.Params.Input.First(p => p.Name == input))
+        {
+            case Param_GenericObject p: Fill(p.PersistentData, branches, v => v is string s ? new GH_String(s) : v is bool b ? new GH_Boolean(b) : new GH_Number(Convert.ToDouble(v))); break;
+            case Param_Number p: Fill(p.PersistentData, branches, v => new GH_Number(Convert.ToDouble(v))); break;
+            case Param_Integer p: Fill(p.PersistentData, branches, v => new GH_Integer(Convert.ToInt32(v))); break;
+            case Param_String p: Fill(p.PersistentData, branches, v => new GH_String((string)v)); break;
+            case Param_Boolean p: Fill(p.PersistentData, branches, v => new GH_Boolean((bool)v)); break;
+            case Param_Colour p: Fill(p.PersistentData, branches, v => new GH_Colour((Color)v)); break;
+        }
+        component.ExpireSolution(true);
+    }
+
+    static void Fill<T>(GH_Structure<T> data, object[][] branches, Func<object, T> goo) where T : IGH_Goo
+    {
+        data.Clear();
+        for (var i = 0; i < branches.Length; i++)
+        {
+            data.EnsurePath(new GH_Path(i));
+            foreach (var value in branches[i]) data.Append(goo(value), new GH_Path(i));
+        }
+    }
+
+    /// <summary>
+    /// Right-clicks an object on the canvas and returns the menu that opened: the canvas's own, or
+    /// the one NativeMenus shows for a native control.
+    /// </summary>
+    public ToolStripDropDown RightClick(IGH_DocumentObject obj)
+    {
+        Canvas.SimulateClick(MouseButtons.Right, new PointF(obj.Attributes.Pivot.X + 5, obj.Attributes.Pivot.Y + 5));
+        Pump();
+        return NativeControls.Supports(obj)
+            ? (ToolStripDropDown)typeof(NativeMenus).GetField("open", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)
+            : Canvas.ObjectMenu!;
+    }
+
+    /// <summary>Clicks the menu item with this text (searching submenus too) and pumps.</summary>
+    public void Click(ToolStripDropDown menu, string text)
+    {
+        static IEnumerable<ToolStripMenuItem> All(ToolStripItemCollection items) =>
+            items.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(All(i.DropDownItems)));
+        All(menu.Items).First(i => i.Text == text).PerformClick();
+        Pump();
+    }
 
     public void Dispose()
     {
