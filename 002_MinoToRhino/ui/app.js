@@ -125,7 +125,8 @@ function render() {
   const keep = k && { v: a.value, s: a.selectionStart, e: a.selectionEnd, d: a.dataset.dirty };
   const L = M.edit && M.draft || s.layout;
   M.ro = !s.solverEnabled;
-  M.pal = L.colorPalette && L.colorPalette.length ? L.colorPalette : [L.accentColor || PAL[0], ...PAL.slice(1)];
+  // A one-colour palette (the default) leads the built-in colours, so series and slices stay apart.
+  M.pal = L.colorPalette && L.colorPalette.length > 1 ? L.colorPalette : [(L.colorPalette || [])[0] || L.accentColor || PAL[0], ...PAL.slice(1)];
   document.body.className = `${L.theme} d-${L.density} c-${L.corners} t-${L.textSize}` + (s.preview ? ' preview' : '');
   document.body.style.setProperty('--acc', L.accentColor || PAL[0]);
   document.getElementById('app').replaceChildren(...page(s, L).filter(Boolean));
