@@ -198,7 +198,7 @@ namespace Rhino.UI
     public static class Panels
     {
         static readonly Dictionary<Type, (string caption, Icon icon)> registered = [];
-        static readonly Dictionary<Type, Form> forms = [];
+        static readonly Dictionary<Type, PanelForm> forms = [];
 
         public static void RegisterPanel(PlugIn plugin, Type type, string caption, Icon icon, PanelType panelType) =>
             registered[type] = (caption, icon);
@@ -212,7 +212,7 @@ namespace Rhino.UI
             if (!forms.TryGetValue(panelType, out var form) || form.IsDisposed)
             {
                 var main = RhinoApp.MainWindow();
-                form = new Form
+                form = new PanelForm
                 {
                     Text = entry.caption,
                     Icon = entry.icon,
@@ -233,6 +233,12 @@ namespace Rhino.UI
             }
             form.Show();
             form.BringToFront();
+        }
+
+        /// <summary>Bringing the panel to the front activates it, as on Windows; Mono without a window manager never raises Activated.</summary>
+        sealed class PanelForm : Form
+        {
+            public new void BringToFront() { base.BringToFront(); OnActivated(EventArgs.Empty); }
         }
     }
 

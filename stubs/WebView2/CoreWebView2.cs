@@ -176,6 +176,9 @@ public class CoreWebView2
         if (bounds is null) _ = environment.DevTools.Send("Browser.setWindowBounds", new { windowId, bounds = new { windowState = "minimized" } });
     }
 
+    /// <summary>Raises the page's window above the others; setting its bounds does not restack it.</summary>
+    internal void BringToFront() => _ = Send("Page.bringToFront");
+
     internal void Close()
     {
         closed = true;

@@ -5,13 +5,15 @@ namespace Microsoft.Web.WebView2.WinForms;
 
 /// <summary>
 /// The control holds one Chromium page whose window is laid over the control's screen rectangle;
-/// a timer keeps it there while the control or its form moves, resizes or hides.
+/// a timer keeps it there while the control or its form moves, resizes or hides. When the control
+/// is shown again or its form activated, the page's window is raised back above the form.
 /// </summary>
 public class WebView2 : System.Windows.Forms.Control
 {
     readonly System.Windows.Forms.Timer follow = new() { Interval = 200 };
     System.Drawing.Rectangle? placed;
     bool placedOnce;
+    System.Windows.Forms.Form? activating;
 
     public CoreWebView2 CoreWebView2 { get; private set; }
     public Uri? Source => CoreWebView2?.Url is { } url ? new Uri(url) : null;
@@ -29,8 +31,17 @@ public class WebView2 : System.Windows.Forms.Control
             throw new ObjectDisposedException(nameof(WebView2));
         }
         CoreWebView2 = core;
-        Follow();
+        Raise(this, EventArgs.Empty);
         follow.Start();
+        VisibleChanged += Raise;
+        activating = FindForm();
+        if (activating is not null) activating.Activated += Raise;
+    }
+
+    void Raise(object? sender, EventArgs e)
+    {
+        Follow();
+        if (placed is not null) CoreWebView2.BringToFront();
     }
 
     void Follow()
@@ -48,6 +59,7 @@ public class WebView2 : System.Windows.Forms.Control
         if (disposing)
         {
             follow.Dispose();
+            if (activating is not null) activating.Activated -= Raise;
             CoreWebView2?.Close();
         }
         base.Dispose(disposing);
