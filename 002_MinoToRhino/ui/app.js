@@ -129,6 +129,8 @@ function render() {
   M.pal = L.colorPalette && L.colorPalette.length > 1 ? L.colorPalette : [(L.colorPalette || [])[0] || L.accentColor || PAL[0], ...PAL.slice(1)];
   document.body.className = `${L.theme} d-${L.density} c-${L.corners} t-${L.textSize}` + (s.preview ? ' preview' : '');
   document.body.style.setProperty('--acc', L.accentColor || PAL[0]);
+  // Rebuilding drops the focused element, and Chromium's scroll anchoring then moves the page (to the top); focus() scrolls too.
+  const y = scrollY;
   document.getElementById('app').replaceChildren(...page(s, L).filter(Boolean));
   const n = keep && [...document.querySelectorAll('[data-k]')].find(e => e.dataset.k === k);
   if (n) {
@@ -136,6 +138,7 @@ function render() {
     n.focus();
     try { n.setSelectionRange(keep.s, keep.e); } catch (_) { /* not a text field */ }
   }
+  scrollTo(0, y);
 }
 M.render = render;
 
