@@ -147,14 +147,17 @@ namespace Grasshopper.GUI.Canvas
                         g.DrawLine(wire, from.Bounds.Right, from.Bounds.Top + from.Bounds.Height / 2, to.Bounds.Left, to.Bounds.Top + to.Bounds.Height / 2);
             foreach (var obj in document.Objects.Where(o => o.Attributes is not null))
             {
-                var style = obj.Attributes.Selected ? GH_Skin.palette_normal_selected : GH_Skin.palette_normal_standard;
+                var errors = (obj as GH_ActiveObject)?.RuntimeMessages(GH_RuntimeMessageLevel.Error) ?? [];
+                var warnings = (obj as GH_ActiveObject)?.RuntimeMessages(GH_RuntimeMessageLevel.Warning) ?? [];
+                var style = obj.Attributes.Selected ? GH_Skin.palette_normal_selected : errors.Count > 0 ? GH_Skin.palette_error_standard
+                    : warnings.Count > 0 ? GH_Skin.palette_warning_standard : GH_Skin.palette_normal_standard;
                 var box = obj.Attributes.Bounds;
                 using var fill = new SolidBrush(style.Fill);
                 using var edge = new Pen(style.Edge);
                 using var text = new SolidBrush(style.Text);
                 g.FillRectangle(fill, box);
                 g.DrawRectangle(edge, box.X, box.Y, box.Width, box.Height);
-                g.DrawString(obj.NickName + (obj is GH_Component { Message: { Length: > 0 } message } ? "\n" + message : ""), Font, text, box);
+                g.DrawString(obj.NickName + (obj is GH_Component { Message: { Length: > 0 } message } ? "\n" + message : "") + string.Concat(errors.Concat(warnings).Take(1).Select(m => "\n" + m)), Font, text, box);
             }
         }
     }

@@ -112,7 +112,7 @@ namespace Grasshopper.Kernel.Types
 
     public abstract class GH_Goo<T>(T value) : IGH_Goo
     {
-        public T Value { get; set; } = value;
+        public T Value { get; } = value;
         public virtual bool CastTo<Q>(out Q target)
         {
             if (this is Q self) { target = self; return true; }

@@ -32,16 +32,15 @@ namespace Grasshopper.Kernel
         public GH_Document()
         {
             Objects = objects.AsReadOnly();
-            timer.Tick += (_, _) => NewSolution(false);
+            timer.Tick += (_, _) => NewSolution();
         }
 
         public static bool EnableSolutions { get; set; } = true;
-        public bool Enabled { get; set; } = true;
-        public bool Nested { get; set; }
+        public bool Enabled { get; } = true;
+        public bool Nested { get; }
         public string? FilePath { get; set; }
         public string DisplayName => FilePath is null ? "unnamed" : Path.GetFileNameWithoutExtension(FilePath);
-        public bool IsModified { get; set; }
-        public void Modified() => IsModified = true;
+        public void Modified() { }
         public GH_UndoUtility UndoUtil { get; } = new();
         public IList<IGH_DocumentObject> Objects { get; }
         /// <summary>True while a solution waits on the timer; a host pumps WinForms until it is false.</summary>
@@ -64,16 +63,15 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>Runs a solution now (the timer calls this); a call during a solution waits for the next one.</summary>
-        public void NewSolution(bool expireAllObjects)
+        void NewSolution()
         {
             if (solving) { RequestSolution(1); return; }
             timer.Stop();
             due = DateTime.MaxValue;
-            if (!EnableSolutions || !Enabled) return;
+            if (!EnableSolutions) return;
             solving = true;
             try
             {
-                if (expireAllObjects) foreach (var obj in objects) obj.ExpireSolution(false);
                 var run = callbacks.ToArray();
                 callbacks.Clear();
                 foreach (var callback in run)
@@ -126,7 +124,6 @@ namespace Grasshopper.Kernel
                 }
             }
             o.document = null;
-            o.RemovedFromDocument(this);
             ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(obj));
             if (update) RequestSolution(1);
             return true;
@@ -139,7 +136,6 @@ namespace Grasshopper.Kernel
             for (int i = 0; i < objects.Count; i++) objects[i].Write(root.CreateChunk("Object", i));
             File.WriteAllText(path, root.Serialize());
             FilePath = path;
-            IsModified = false;
         }
 
         /// <summary>For the host's part: reads a file written by Save into a new document.</summary>
@@ -172,7 +168,7 @@ namespace Grasshopper.Kernel
     }
 
     /// <summary>The open documents. A document becomes served when a canvas shows it, or through AddDocument.</summary>
-    public sealed class GH_DocumentServer : IEnumerable<GH_Document>
+    public sealed class GH_DocumentServer
     {
         public delegate void DocumentRemovedEventHandler(GH_DocumentServer sender, GH_Document doc);
         public event DocumentRemovedEventHandler? DocumentRemoved;
@@ -181,8 +177,6 @@ namespace Grasshopper.Kernel
         public bool Contains(GH_Document doc) => documents.Contains(doc);
         public void AddDocument(GH_Document doc) { if (!documents.Contains(doc)) documents.Add(doc); }
         public void RemoveDocument(GH_Document doc) { if (documents.Remove(doc)) DocumentRemoved?.Invoke(this, doc); }
-        public IEnumerator<GH_Document> GetEnumerator() => documents.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public interface IGH_DataAccess
@@ -299,8 +293,8 @@ namespace Grasshopper.Kernel.Undo
 
 namespace Grasshopper.Kernel.Undo.Actions
 {
-    public class GH_GenericObjectAction(IGH_DocumentObject obj) : IGH_UndoAction { public IGH_DocumentObject Object { get; } = obj; }
-    public class GH_AddObjectAction(IGH_DocumentObject obj) : IGH_UndoAction { public IGH_DocumentObject Object { get; } = obj; }
-    public class GH_RemoveObjectAction(IGH_DocumentObject obj) : IGH_UndoAction { public IGH_DocumentObject Object { get; } = obj; }
-    public class GH_WireAction(IGH_Param param) : IGH_UndoAction { public IGH_Param Param { get; } = param; }
+    public class GH_GenericObjectAction : IGH_UndoAction { public GH_GenericObjectAction(IGH_DocumentObject obj) { } }
+    public class GH_AddObjectAction : IGH_UndoAction { public GH_AddObjectAction(IGH_DocumentObject obj) { } }
+    public class GH_RemoveObjectAction : IGH_UndoAction { public GH_RemoveObjectAction(IGH_DocumentObject obj) { } }
+    public class GH_WireAction : IGH_UndoAction { public GH_WireAction(IGH_Param param) { } }
 }

@@ -26,7 +26,7 @@ namespace Grasshopper.Kernel
 {
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_Exposure { primary, secondary, tertiary, quarternary }
-    public enum GH_RuntimeMessageLevel { Remark, Warning, Error }
+    public enum GH_RuntimeMessageLevel { Warning, Error }
     public enum GH_LoadingInstruction { Proceed }
     public enum GH_ParameterSide { Input, Output }
     public enum GH_DataMapping { None }
@@ -70,7 +70,6 @@ namespace Grasshopper.Kernel
         public virtual void CreateAttributes() { }
         public GH_Document? OnPingDocument() => owner is not null ? owner.OnPingDocument() : document;
         public virtual void AddedToDocument(GH_Document document) { }
-        public virtual void RemovedFromDocument(GH_Document document) { }
         public virtual void ExpireSolution(bool recompute) { }
         public void OnAttributesChanged() => Instances.ActiveCanvas?.Invalidate();
         public virtual bool AppendMenuItems(ToolStripDropDown menu) => true;
@@ -118,13 +117,13 @@ namespace Grasshopper.Kernel
     /// <summary>An object that takes part in solutions: it is expired, then solved once per solution.</summary>
     public abstract class GH_ActiveObject : GH_DocumentObject
     {
-        readonly List<(GH_RuntimeMessageLevel Level, string Text)> messages = new();
+        internal readonly List<(GH_RuntimeMessageLevel Level, string Text)> messages = new();
         internal bool expired = true;
 
-        public bool Locked { get; set; }
+        public bool Locked { get; }
         public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => messages.Add((level, text));
+        /// <summary>The messages of the last solution; the canvas colours the object by the worst.</summary>
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
-        internal void ClearRuntimeMessages() => messages.Clear();
 
         /// <summary>Ports that take data in (a component's inputs, or a floating param itself) and give data out.</summary>
         internal abstract IEnumerable<IGH_Param> Inputs { get; }
@@ -183,7 +182,7 @@ namespace Grasshopper.Kernel
         /// <summary>One SolveInstance call over the data the inputs collect, then AfterSolveInstance.</summary>
         internal override void Compute()
         {
-            ClearRuntimeMessages();
+            messages.Clear();
             foreach (var input in Params.Input) ((IParamData)input).Collect();
             foreach (var output in Params.Output) ((IParamData)output).Clear();
             try { SolveInstance(new GH_DataAccess(this)); }
@@ -235,8 +234,8 @@ namespace Grasshopper.Kernel
         public bool RegisterInputParam(IGH_Param new_param, int index) => Register(Input, new_param, index);
         public bool RegisterOutputParam(IGH_Param new_param) => Register(Output, new_param, Output.Count);
         public bool RegisterOutputParam(IGH_Param new_param, int index) => Register(Output, new_param, index);
-        public bool UnregisterInputParameter(IGH_Param param, bool isolate) => Unregister(Input, param, isolate);
-        public bool UnregisterOutputParameter(IGH_Param param, bool isolate) => Unregister(Output, param, isolate);
+        public bool UnregisterInputParameter(IGH_Param param, bool isolate) => Unregister(Input, param);
+        public bool UnregisterOutputParameter(IGH_Param param, bool isolate) => Unregister(Output, param);
         public void OnParametersChanged() => owner.Attributes?.ExpireLayout();
 
         public void Clear()
@@ -254,15 +253,10 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        static bool Unregister(List<IGH_Param> ports, IGH_Param param, bool isolate)
+        static bool Unregister(List<IGH_Param> ports, IGH_Param param)
         {
             if (!ports.Remove(param)) return false;
             ((GH_DocumentObject)param).owner = null;
-            if (isolate)
-            {
-                param.RemoveAllSources();
-                foreach (var recipient in param.Recipients.ToArray()) recipient.RemoveSource(param);
-            }
             return true;
         }
     }

@@ -58,8 +58,8 @@ namespace Grasshopper.Kernel.Special
 
     public class GH_ValueListItem(string name, string expression)
     {
-        public string Name { get; set; } = name;
-        public string Expression { get; set; } = expression;
+        public string Name { get; } = name;
+        public string Expression { get; } = expression;
         public bool Selected { get; set; }
 
         /// <summary>The expression evaluated as a literal: a Boolean, a number, a quoted text, or else the text itself.</summary>
@@ -115,7 +115,7 @@ namespace Grasshopper.Kernel.Special
     /// <summary>Value is the normalized point (0 to 1 on each axis); X, Y and Z are the point within the intervals.</summary>
     public class GH_MultiDimensionalSlider : GH_Param<IGH_Goo>
     {
-        public GH_MDSliderMode SliderMode { get; set; }
+        public GH_MDSliderMode SliderMode { get; }
         public Interval XInterval { get; set; } = new(0, 1);
         public Interval YInterval { get; set; } = new(0, 1);
         public Interval ZInterval { get; set; } = new(0, 1);

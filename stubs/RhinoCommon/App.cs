@@ -33,8 +33,7 @@ namespace Rhino
         public static void InvokeOnUiThread(Delegate method, params object[] args)
         {
             if (main is { IsDisposed: false, IsHandleCreated: true } && main.InvokeRequired) main.BeginInvoke(method, args);
-            else if (method is Action action && args.Length == 0) action();
-            else method.DynamicInvoke(args);
+            else ((Action)method)();
         }
 
         public static void WriteLine(string message) => Console.WriteLine(message);
@@ -88,9 +87,9 @@ namespace Rhino
             var origin = viewport.WorldToClient(new Point3d(0, 0, 0));
             e.Graphics.DrawLine(Pens.LightCoral, 0, origin.Y, Width, origin.Y);
             e.Graphics.DrawLine(Pens.LightGreen, origin.X, 0, origin.X, Height);
-            foreach (var o in view.Document.Objects.List.Where(o => !o.IsHidden))
+            foreach (var o in view.Document.Objects.List)
             {
-                var color = o.IsSelected ? Color.Goldenrod : o.IsLocked ? Color.DarkGray : Color.Black;
+                var color = o.IsSelected ? Color.Goldenrod : Color.Black;
                 using var pen = new Pen(color, o.IsSelected ? 2 : 1);
                 using var brush = new SolidBrush(color);
                 var points = o.Geometry.Points.Select(viewport.WorldToClient).ToArray();
@@ -124,7 +123,7 @@ namespace Rhino
             var view = Current;
             if (view is null || e.Button != MouseButtons.Left) return;
             view.ActiveViewport.GetFrustumLine(e.X, e.Y, out var line);
-            var hit = view.Document.Objects.Hits(view.ActiveViewport, line.From).FirstOrDefault(o => !o.IsHidden && !o.IsLocked);
+            var hit = view.Document.Objects.Hits(view.ActiveViewport, line.From).FirstOrDefault();
             if ((ModifierKeys & Keys.Control) == 0)
                 foreach (var o in view.Document.Objects.List) o.IsSelected = false;
             if (hit is not null) hit.IsSelected = true;
@@ -193,7 +192,7 @@ namespace Rhino.Display
 
 namespace Rhino.UI
 {
-    public enum PanelType { PerDoc, System }
+    public enum PanelType { System }
 
     public static class Panels
     {

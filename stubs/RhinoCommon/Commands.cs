@@ -7,9 +7,9 @@ using Rhino.Input;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
+    public enum Result { Success, Cancel }
 
-    public enum RunMode { Interactive, Scripted }
+    public enum RunMode { Scripted }
 
     public abstract class Command
     {
@@ -21,9 +21,9 @@ namespace Rhino.Commands
 
 namespace Rhino.PlugIns
 {
-    public enum PlugInLoadTime { Disabled, AtStartup, WhenNeeded }
+    public enum PlugInLoadTime { AtStartup, WhenNeeded }
 
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum LoadReturnCode { Success }
 
     public abstract class PlugIn
     {
@@ -36,7 +36,6 @@ namespace Rhino.PlugIns
         {
             var error = "";
             var code = plugIn.OnLoad(ref error);
-            if (code != LoadReturnCode.Success) { RhinoApp.WriteLine(error); return code; }
             foreach (var type in plugIn.GetType().Assembly.GetTypes().Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var command = (Command)Activator.CreateInstance(type);
@@ -52,12 +51,12 @@ namespace Rhino.PlugIns
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult, Cancel, Nothing, Object }
+    public enum GetResult { Cancel, Object }
 }
 
 namespace Rhino.Input.Custom
 {
-    public enum PickStyle { None, PointPick, WindowPick, CrossingPick }
+    public enum PickStyle { PointPick }
 
     public enum PickMode { Wireframe, Shaded }
 
@@ -87,7 +86,6 @@ namespace Rhino.Input.Custom
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
             var selected = RhinoDoc.ActiveDoc?.Objects.GetSelectedObjects(false, false).ToArray() ?? [];
-            if (maximumNumber > 0) selected = [.. selected.Take(maximumNumber)];
             if (selected.Length == 0 || selected.Length < minimumNumber) { result = Result.Cancel; return GetResult.Cancel; }
             objects = [.. selected.Select(o => new ObjRef(o))];
             result = Result.Success;

@@ -41,7 +41,7 @@ namespace Rhino.DocObjects
     public class RhinoObject
     {
         static uint lastSerial;
-        bool hidden, locked, selected;
+        bool selected;
 
         internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes)
         {
@@ -54,23 +54,14 @@ namespace Rhino.DocObjects
         public ObjectAttributes Attributes { get; }
         public GeometryBase Geometry { get; }
 
-        public bool IsHidden
-        {
-            get => hidden;
-            set { hidden = value; if (value) selected = false; RhinoApp.Redraw(); }
-        }
+        public bool IsHidden { get; }
+        public bool IsLocked { get; }
 
-        public bool IsLocked
-        {
-            get => locked;
-            set { locked = value; if (value) selected = false; RhinoApp.Redraw(); }
-        }
-
-        /// <summary>Host side: hidden and locked objects cannot be selected.</summary>
+        /// <summary>Host side: selects the object.</summary>
         public bool IsSelected
         {
             get => selected;
-            set { selected = value && !hidden && !locked; RhinoApp.Redraw(); }
+            set { selected = value; RhinoApp.Redraw(); }
         }
     }
 
@@ -81,9 +72,9 @@ namespace Rhino.DocObjects
         /// <summary>Host side: the label the view draws beside the object.</summary>
         public string Name { get; set; } = "";
 
-        public bool SetUserString(string key, string? value)
+        public bool SetUserString(string key, string value)
         {
-            if (value is null) userStrings.Remove(key); else userStrings[key] = value;
+            userStrings[key] = value;
             return true;
         }
         public string GetUserString(string key) => userStrings[key];
@@ -117,20 +108,12 @@ namespace Rhino.DocObjects.Tables
             return added.Id;
         }
 
-        /// <summary>Host side: removes an object.</summary>
-        public bool Delete(Guid objectId, bool quiet)
-        {
-            var removed = List.RemoveAll(o => o.Id == objectId) > 0;
-            RhinoApp.Redraw();
-            return removed;
-        }
-
         public RhinoObject? FindId(Guid id) => List.FirstOrDefault(o => o.Id == id);
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
             List.Where(o => o.IsSelected).ToArray();
 
-        /// <summary>References to every object near the pick line, nearest first, hidden and locked ones included.</summary>
+        /// <summary>References to every object near the pick line, nearest first.</summary>
         public ObjRef[] PickObjects(Rhino.Input.Custom.PickContext context) =>
             context.View is { } view && view.Document == Document
                 ? [.. Hits(view.ActiveViewport, context.PickLine.From).Select(o => new ObjRef(o))]

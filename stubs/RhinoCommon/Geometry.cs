@@ -6,16 +6,16 @@ namespace Rhino.Geometry;
 
 public struct Point3d(double x, double y, double z)
 {
-    public double X { get; set; } = x;
-    public double Y { get; set; } = y;
-    public double Z { get; set; } = z;
+    public double X { get; } = x;
+    public double Y { get; } = y;
+    public double Z { get; } = z;
     public override string ToString() => $"{X},{Y},{Z}";
 }
 
 public struct Interval(double t0, double t1)
 {
-    public double T0 { get; set; } = t0;
-    public double T1 { get; set; } = t1;
+    public double T0 { get; } = t0;
+    public double T1 { get; } = t1;
     public bool IsValid => !double.IsNaN(T0) && !double.IsInfinity(T0) && !double.IsNaN(T1) && !double.IsInfinity(T1);
     public double Length => T1 - T0;
     public double NormalizedParameterAt(double intervalParameter) => (intervalParameter - T0) / (T1 - T0);
@@ -23,8 +23,8 @@ public struct Interval(double t0, double t1)
 
 public struct Line(Point3d from, Point3d to)
 {
-    public Point3d From { get; set; } = from;
-    public Point3d To { get; set; } = to;
+    public Point3d From { get; } = from;
+    public Point3d To { get; } = to;
 }
 
 /// <summary>Opaque here: the pick transform is stored by the pick context and not read.</summary>
@@ -35,9 +35,9 @@ public abstract class GeometryBase
 {
     readonly NameValueCollection userStrings = new();
 
-    public bool SetUserString(string key, string? value)
+    public bool SetUserString(string key, string value)
     {
-        if (value is null) userStrings.Remove(key); else userStrings[key] = value;
+        userStrings[key] = value;
         return true;
     }
     public string GetUserString(string key) => userStrings[key];
@@ -57,13 +57,13 @@ public abstract class GeometryBase
 
 public sealed class PointGeometry(Point3d location) : GeometryBase
 {
-    public Point3d Location { get; set; } = location;
+    public Point3d Location { get; } = location;
     internal override Point3d[] Points => [Location];
 }
 
 public sealed class LineCurve(Line line) : GeometryBase
 {
-    public Line Line { get; set; } = line;
+    public Line Line { get; } = line;
     internal override Point3d[] Points => [Line.From, Line.To];
 }
 

@@ -223,12 +223,7 @@ public class CoreWebView2PermissionRequestedEventArgs : EventArgs
 
 public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
-    public string Source { get; internal set; }
     public string WebMessageAsJson { get; internal set; }
-
-    public string TryGetWebMessageAsString() => WebMessageAsJson.StartsWith("\"")
-        ? JsonSerializer.Deserialize<string>(WebMessageAsJson)!
-        : throw new ArgumentException("The message posted is not a string.");
 }
 
 public class CoreWebView2ProcessFailedEventArgs : EventArgs
@@ -236,7 +231,7 @@ public class CoreWebView2ProcessFailedEventArgs : EventArgs
     public CoreWebView2ProcessFailedKind ProcessFailedKind { get; internal set; }
 }
 
-public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
-public enum CoreWebView2PermissionState { Default, Allow, Deny }
-public enum CoreWebView2WebErrorStatus { Unknown, CertificateCommonNameIsIncorrect, CertificateExpired, ClientCertificateContainsErrors, CertificateRevoked, CertificateIsInvalid, ServerUnreachable, Timeout, ErrorHttpInvalidServerResponse, ConnectionAborted, ConnectionReset, Disconnected, CannotConnect, HostNameNotResolved, OperationCanceled, RedirectFailed, UnexpectedError }
-public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
+public enum CoreWebView2HostResourceAccessKind { DenyCors }
+public enum CoreWebView2PermissionState { Deny }
+public enum CoreWebView2WebErrorStatus { Unknown, CertificateIsInvalid, Timeout, ConnectionAborted, ConnectionReset, Disconnected, CannotConnect, HostNameNotResolved, OperationCanceled }
+public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }

@@ -218,7 +218,7 @@ public class CoreWebView2
                 Raise(() => NavigationCompleted?.Invoke(this, args));
                 break;
             case "Runtime.bindingCalled" when e.GetProperty("name").GetString() == Binding:
-                var message = new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = e.GetProperty("payload").GetString()!, Source = Url };
+                var message = new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = e.GetProperty("payload").GetString()! };
                 Raise(() => WebMessageReceived?.Invoke(this, message));
                 break;
             case "Page.windowOpen":
