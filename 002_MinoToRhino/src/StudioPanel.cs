@@ -64,6 +64,7 @@ public sealed partial class StudioPanel : System.Windows.Forms.UserControl
         Controls.Add(browser); Controls.Add(status); Controls.Add(retry); Controls.Add(nativeFooter);
         status.VisibleChanged += (_, _) => nativeFooter.Visible = status.Visible;
         retry.BringToFront();
+        browser.SendToBack();
         // A crashed WebView2 cannot be reused, so the control is rebuilt and sent to the back to
         // stay behind the status and retry controls.
         retry.Click += (_, _) => { if (!initializing) { Controls.Remove(browser); browser.Dispose(); browser = new() { Dock = System.Windows.Forms.DockStyle.Fill }; Controls.Add(browser); browser.SendToBack(); Initialize(null, EventArgs.Empty); } };

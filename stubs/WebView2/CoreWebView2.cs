@@ -160,11 +160,13 @@ public class CoreWebView2
     }
 
     /// <summary>
-    /// Lays the page's window over a screen rectangle; for null it is moved off the screen (an X
-    /// display without a window manager ignores minimizing) and minimized.
+    /// Lays the page's window over a screen rectangle; for null, or once the page's process has
+    /// failed, it is moved off the screen (an X display without a window manager ignores
+    /// minimizing) and minimized.
     /// </summary>
     internal void Place(System.Drawing.Rectangle? bounds)
     {
+        if (failed) bounds = null;
         _ = environment.DevTools.Send("Browser.setWindowBounds", new { windowId, bounds = new { windowState = "normal" } });
         _ = environment.DevTools.Send("Browser.setWindowBounds", new
         {
@@ -190,6 +192,7 @@ public class CoreWebView2
     {
         if (closed || failed) return;
         failed = true;
+        Place(null);
         Raise(() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = kind }));
     }
 
