@@ -68,8 +68,9 @@ public static class Values
         if (!double.IsFinite(value) || !double.IsFinite(min) || !double.IsFinite(max) || !double.IsFinite(step) || min > max || step <= 0) throw new InvalidDataException("Use finite numbers, min ≤ max and a positive step.");
         // Rounds to the nearest step counted from min, then clamps again because the rounded step
         // can overshoot max. Example: value 7.4, min 1, step 2 gives 3.2 steps, rounded to 3,
-        // result 7.
-        return Math.Clamp(min + Math.Round((Math.Clamp(value, min, max) - min) / step, MidpointRounding.AwayFromZero) * step, min, max);
+        // result 7. The grid value is rounded to 12 decimals, the most Decimals allows, so that
+        // float error (0 + 3 × 0.1) gives back the value already on the grid (0.3).
+        return Math.Clamp(Math.Round(min + Math.Round((Math.Clamp(value, min, max) - min) / step, MidpointRounding.AwayFromZero) * step, 12), min, max);
     }
 }
 

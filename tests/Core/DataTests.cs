@@ -85,6 +85,8 @@ public class DataTests
         Assert.Equal(3.0, Values.ClampStep(2, 1, 10, 2)); // a midpoint rounds away from zero
         Assert.Equal(10.0, Values.ClampStep(10, 1, 10, 2)); // the rounded step would overshoot
         Assert.Equal(1.0, Values.ClampStep(-50, 1, 10, 2));
+        Assert.Equal(0.3, Values.ClampStep(0.3, 0, 10, 0.1)); // a value on the grid comes back exactly
+        Assert.Equal(7.3, Values.ClampStep(7.3, 0, 10, 0.1));
         foreach (var (v, min, max, step) in new[] { (double.NaN, 0.0, 1.0, 1.0), (0.0, 0.0, double.PositiveInfinity, 1.0), (0.0, 2.0, 1.0, 1.0), (0.0, 0.0, 1.0, 0.0) })
             Throws("Use finite numbers", () => Values.ClampStep(v, min, max, step));
 
