@@ -32,7 +32,7 @@ public static partial class LocalPaths
     {
         if (string.IsNullOrWhiteSpace(path)) { return ""; }
         // UNC shares, URLs and embedded NULs are refused before any path API sees them.
-        if (path.Length > 32_767 || path.Contains('\0') || path.StartsWith(@"\\", StringComparison.Ordinal) || path.Contains("://", StringComparison.Ordinal)) { throw new InvalidDataException("Choose a local filesystem path, not a URL or network share."); }
+        if (path.Length > 32_767 || path.Contains('\0') || path.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal) || path.Contains("://", StringComparison.Ordinal)) { throw new InvalidDataException("Choose a local filesystem path, not a URL or network share."); }
         // This catches drive-relative "C:foo" and root-relative "\foo" paths, which depend on the
         // current drive or directory.
         if (Path.IsPathRooted(path) && !Path.IsPathFullyQualified(path)) { throw new InvalidDataException("Use a full local path or a path relative to the saved definition."); }

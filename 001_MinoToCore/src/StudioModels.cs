@@ -58,7 +58,7 @@ public sealed class SavedState
         // Multi-selection items are compared by an "Index:path-joined-with-;" key, so two items
         // with the same index and path count as duplicates and fail. At most 128 items are
         // allowed, each index in 0..50,000 and each path at most 32 entries.
-        if (state.OutputSelectionItems is not null && (state.OutputSelectionItems.Count > 128 || state.OutputSelectionItems.Any(s => s.Index < 0 || s.Index > 50_000 || s.Path is null || s.Path.Length > 32) || state.OutputSelectionItems.Select(s => $"{s.Index}:{string.Join(';', s.Path)}").Distinct().Count() != state.OutputSelectionItems.Count))
+        if (state.OutputSelectionItems is not null && (state.OutputSelectionItems.Count > 128 || state.OutputSelectionItems.Any(s => s is null || s.Index < 0 || s.Index > 50_000 || s.Path is null || s.Path.Length > 32) || state.OutputSelectionItems.Select(s => $"{s.Index}:{string.Join(';', s.Path)}").Distinct().Count() != state.OutputSelectionItems.Count))
         {
             throw new InvalidDataException("Invalid chart multi-selection.");
         }

@@ -28,7 +28,7 @@ public class LocalPathsTests
         Assert.Equal("/srv/x.csv", LocalPaths.Resolve("../x.csv", definition));
         Assert.Equal("/srv/b.txt", LocalPaths.Resolve("/srv/a/../b.txt", ""));
         Assert.Equal("", LocalPaths.Resolve("  ", definition));
-        foreach (var path in new[] { "file:///srv/a.png", @"\\server\share\a.png", "a\0b", new string('a', 32_768) })
+        foreach (var path in new[] { "file:///srv/a.png", @"\\server\share\a.png", "//server/share/a.png", "a\0b", new string('a', 32_768) })
             Throws("Choose a local filesystem path", () => LocalPaths.Resolve(path, definition));
         Throws("Save the Grasshopper definition", () => LocalPaths.Resolve("data/x.csv", ""));
         Throws("Save the Grasshopper definition", () => LocalPaths.Resolve("data/x.csv", "main.gh"));
