@@ -27,7 +27,7 @@ public sealed class ButtonComponent:WidgetComponent{
  public void Trigger(){
   // A second click before ResetPulse is refused, so each pulse lasts exactly one solution.
   if(pulses.Contains(View.Id))throw new InvalidOperationException("Previous pulse is waiting to reset.");
-  pulses.Add(View.Id);counts[View.Id]=Count+1;}
+  pulses.Add(View.Id);counts[View.Id]=counts.GetValueOrDefault(View.Id)+1;}
  public void ResetPulse()=>pulses.Clear();
  /// <summary>
  /// Drops pulses and counts for views no longer live, so stale IDs never add to Count.
