@@ -197,6 +197,13 @@ public sealed partial class StudioPanel : System.Windows.Forms.UserControl
         if (IsDisposed) return;
         try
         {
+            // Filtering and delivery both run on the UI thread, which owns the selection and the
+            // sets.
+            if (InvokeRequired)
+            {
+                BeginInvoke(() => Publish(json));
+                return;
+            }
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
             if (root.GetProperty("type").GetString() == "snapshot")
@@ -271,13 +278,6 @@ public sealed partial class StudioPanel : System.Windows.Forms.UserControl
                 || messageId.ValueKind != JsonValueKind.String
                 || !sent.Contains(messageId.GetString()!))
             {
-                return;
-            }
-            // Filtering runs on the calling thread; only delivery is marshalled to the UI thread,
-            // with the already augmented json.
-            if (InvokeRequired)
-            {
-                BeginInvoke(() => Publish(json));
                 return;
             }
             if (Ready)
