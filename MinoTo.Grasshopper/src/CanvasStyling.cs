@@ -133,9 +133,9 @@ public static class CanvasStyling
         Own(() => GH_Skin.canvas_shade, v => GH_Skin.canvas_shade = v, C("Canvas_Shadow_Color", dark));
         Own(() => GH_Skin.canvas_mono_color, v => GH_Skin.canvas_mono_color = v, C("Monochromatic_Color", dark));
         // Grid spacing and shadow size are fixed numbers, the same in light and dark mode.
-        Own(() => GH_Skin.canvas_grid_col, v => GH_Skin.canvas_grid_col = v, 150);
-        Own(() => GH_Skin.canvas_grid_row, v => GH_Skin.canvas_grid_row = v, 50);
-        Own(() => GH_Skin.canvas_shade_size, v => GH_Skin.canvas_shade_size = v, 50);
+        Own(() => GH_Skin.canvas_grid_col, v => GH_Skin.canvas_grid_col = v, CanvasStyleDefaults.GridWidth);
+        Own(() => GH_Skin.canvas_grid_row, v => GH_Skin.canvas_grid_row = v, CanvasStyleDefaults.GridHeight);
+        Own(() => GH_Skin.canvas_shade_size, v => GH_Skin.canvas_shade_size = v, CanvasStyleDefaults.ShadowSize);
         // Schematic view maps onto the monochrome canvas setting.
         Own(() => GH_Skin.canvas_mono, v => GH_Skin.canvas_mono = v, schematic);
     }

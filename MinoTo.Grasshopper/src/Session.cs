@@ -532,7 +532,7 @@ public static class Session {
         string json = Json.Write(full);
         // The size limit is 2 MiB of UTF-8 text, or 2,097,152 bytes. Above it the widget data is
         // dropped and only a warning is sent.
-        if (System.Text.Encoding.UTF8.GetByteCount(json) <= 2 * 1024 * 1024) return json;
+        if (System.Text.Encoding.UTF8.GetByteCount(json) <= Protocol.MaxBytes) return json;
         return Json.Write(full with { Widgets = new(),
             Warning = "Preview exceeds the 2 MiB display limit. Reduce data upstream." });
     }
@@ -570,7 +570,7 @@ public static class Session {
             owners.Select(d => new DashboardInfo(d.InstanceGuid.ToString(), PanelTitle(d, owners), d.Dockable)).ToList(),
             owner == Dashboard, owner?.TabsWired ?? false, false);
         string json = Json.Write(immutable);
-        if (System.Text.Encoding.UTF8.GetByteCount(json) > 2 * 1024 * 1024)
+        if (System.Text.Encoding.UTF8.GetByteCount(json) > Protocol.MaxBytes)
             json = Json.Write(immutable with { Widgets = new(),
                 Warning = "The dashboard exceeds the 2 MiB display limit. Reduce data upstream." });
         return json;
