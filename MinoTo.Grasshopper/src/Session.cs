@@ -680,13 +680,10 @@ public static class Session {
         ImageAssetRequest request = ImageAssetRequest.Parse(c.Payload);
         WidgetComponent component = Components.SingleOrDefault(g => g.InstanceGuid.ToString() == c.ComponentId
             && g is ImageGalleryComponent or ImagePreviewComponent) ?? throw new InvalidDataException("Image component removed.");
-        int index = request.Index;
-        string? version = request.Version;
-        bool expanded = request.Expanded;
         // The asset path is resolved synchronously, so invalid indexes or versions are rejected
         // before the request is queued.
-        string path = ResolveImageAsset(component, index, version, expanded);
-        galleryRequests.Enqueue(new(c, component, version, index, expanded, path));
+        string path = ResolveImageAsset(component, request.Index, request.Version, request.Expanded);
+        galleryRequests.Enqueue(new(c, component, request.Version, request.Index, request.Expanded, path));
     }
 
     private static void OnGalleryIdle(object? sender, EventArgs args) {
@@ -929,8 +926,7 @@ public static class Session {
                     if (source == null || source.InstanceGuid.ToString() != c.ComponentId || !source.ConfigurationAvailable)
                         throw new InvalidDataException("Style source is unavailable.");
                     Protocol.ValidateContext(c, session, generation, revision, true, GH_Document.EnableSolutions && d.Enabled);
-                    JsonElement payload = c.Payload;
-                    var request = Json.Read<StyleTransfer>(payload.GetRawText());
+                    var request = Json.Read<StyleTransfer>(c.Payload.GetRawText());
                     request.Validate();
                     // Each target ID is resolved before anything changes. A single missing
                     // container rejects the whole style transfer, so no container is left
@@ -970,10 +966,9 @@ public static class Session {
                     }
                     if (c.Type != "setInput" || Owner(c.DashboardId)?.ConfigurationAvailable != true)
                         throw new InvalidDataException("Unsupported native command.");
-                    JsonElement payload = c.Payload;
                     // Prepare validates and returns the mutation before the undo event is
                     // recorded. A rejected value therefore leaves no empty undo step.
-                    Action prepared = NativeControls.Prepare(native, payload.GetProperty("value"));
+                    Action prepared = NativeControls.Prepare(native, c.Payload.GetProperty("value"));
                     native.RecordUndoEvent("MinoTo native edit");
                     prepared();
                     d.Modified();
