@@ -31,16 +31,16 @@ public static class CanvasStyling
         return desired;
     }
 
-    static Color C(string name, bool dark) => Color.FromArgb(CanvasStyleDefaults.Color(name, dark));
+    static Color DefaultColor(string name, bool dark) => Color.FromArgb(CanvasStyleDefaults.Color(name, dark));
 
-    static void P(Func<GH_PaletteStyle> read, Action<GH_PaletteStyle> write, string prefix, bool dark) =>
+    static void OwnPalette(Func<GH_PaletteStyle> read, Action<GH_PaletteStyle> write, string prefix, bool dark) =>
         Own(
             () => new Palette(read().Fill.ToArgb(), read().Edge.ToArgb(), read().Text.ToArgb()),
             p => write(new(Color.FromArgb(p.Fill), Color.FromArgb(p.Edge), Color.FromArgb(p.Text))),
             new Palette(
-                C(prefix + "_Fill_Color", dark).ToArgb(),
-                C(prefix + "_Edge_Color", dark).ToArgb(),
-                C(prefix + "_Text_Color", dark).ToArgb()));
+                DefaultColor(prefix + "_Fill_Color", dark).ToArgb(),
+                DefaultColor(prefix + "_Edge_Color", dark).ToArgb(),
+                DefaultColor(prefix + "_Text_Color", dark).ToArgb()));
 
     public static void Reconcile()
     {
@@ -87,18 +87,18 @@ public static class CanvasStyling
 
     private static void Apply(bool dark, bool schematic)
     {
-        P(() => GH_Skin.palette_normal_standard, v => GH_Skin.palette_normal_standard = v, "Component_Normal_Deselected", dark);
-        P(() => GH_Skin.palette_normal_selected, v => GH_Skin.palette_normal_selected = v, "Component_Normal_Selected", dark);
-        P(() => GH_Skin.palette_hidden_standard, v => GH_Skin.palette_hidden_standard = v, "Component_Hidden_Deselected", dark);
-        P(() => GH_Skin.palette_hidden_selected, v => GH_Skin.palette_hidden_selected = v, "Component_Hidden_Selected", dark);
-        P(() => GH_Skin.palette_locked_standard, v => GH_Skin.palette_locked_standard = v, "Component_Disabled_Deselected", dark);
-        P(() => GH_Skin.palette_locked_selected, v => GH_Skin.palette_locked_selected = v, "Component_Disabled_Selected", dark);
-        P(() => GH_Skin.palette_warning_standard, v => GH_Skin.palette_warning_standard = v, "Component_Warning_Deselected", dark);
-        P(() => GH_Skin.palette_warning_selected, v => GH_Skin.palette_warning_selected = v, "Component_Warning_Selected", dark);
-        P(() => GH_Skin.palette_error_standard, v => GH_Skin.palette_error_standard = v, "Component_Error_Deselected", dark);
-        P(() => GH_Skin.palette_error_selected, v => GH_Skin.palette_error_selected = v, "Component_Error_Selected", dark);
-        P(() => GH_Skin.palette_black_standard, v => GH_Skin.palette_black_standard = v, "Component_Label_Deselected", dark);
-        P(() => GH_Skin.palette_black_selected, v => GH_Skin.palette_black_selected = v, "Component_Label_Selected", dark);
+        OwnPalette(() => GH_Skin.palette_normal_standard, v => GH_Skin.palette_normal_standard = v, "Component_Normal_Deselected", dark);
+        OwnPalette(() => GH_Skin.palette_normal_selected, v => GH_Skin.palette_normal_selected = v, "Component_Normal_Selected", dark);
+        OwnPalette(() => GH_Skin.palette_hidden_standard, v => GH_Skin.palette_hidden_standard = v, "Component_Hidden_Deselected", dark);
+        OwnPalette(() => GH_Skin.palette_hidden_selected, v => GH_Skin.palette_hidden_selected = v, "Component_Hidden_Selected", dark);
+        OwnPalette(() => GH_Skin.palette_locked_standard, v => GH_Skin.palette_locked_standard = v, "Component_Disabled_Deselected", dark);
+        OwnPalette(() => GH_Skin.palette_locked_selected, v => GH_Skin.palette_locked_selected = v, "Component_Disabled_Selected", dark);
+        OwnPalette(() => GH_Skin.palette_warning_standard, v => GH_Skin.palette_warning_standard = v, "Component_Warning_Deselected", dark);
+        OwnPalette(() => GH_Skin.palette_warning_selected, v => GH_Skin.palette_warning_selected = v, "Component_Warning_Selected", dark);
+        OwnPalette(() => GH_Skin.palette_error_standard, v => GH_Skin.palette_error_standard = v, "Component_Error_Deselected", dark);
+        OwnPalette(() => GH_Skin.palette_error_selected, v => GH_Skin.palette_error_selected = v, "Component_Error_Selected", dark);
+        OwnPalette(() => GH_Skin.palette_black_standard, v => GH_Skin.palette_black_standard = v, "Component_Label_Deselected", dark);
+        OwnPalette(() => GH_Skin.palette_black_selected, v => GH_Skin.palette_black_selected = v, "Component_Label_Selected", dark);
         // The pink palettes take the fill and edge from the Galapagos defaults but keep whatever
         // text colour is already set.
         Own(
@@ -108,8 +108,8 @@ public static class CanvasStyling
                 GH_Skin.palette_pink_standard.Text.ToArgb()),
             p => GH_Skin.palette_pink_standard = new(Color.FromArgb(p.Fill), Color.FromArgb(p.Edge), Color.FromArgb(p.Text)),
             new Palette(
-                C("Galapagos_Deselected_Fill_Color", dark).ToArgb(),
-                C("Galapagos_Deselected_Edge_Color", dark).ToArgb(),
+                DefaultColor("Galapagos_Deselected_Fill_Color", dark).ToArgb(),
+                DefaultColor("Galapagos_Deselected_Edge_Color", dark).ToArgb(),
                 GH_Skin.palette_pink_standard.Text.ToArgb()));
         Own(
             () => new Palette(
@@ -118,20 +118,20 @@ public static class CanvasStyling
                 GH_Skin.palette_pink_selected.Text.ToArgb()),
             p => GH_Skin.palette_pink_selected = new(Color.FromArgb(p.Fill), Color.FromArgb(p.Edge), Color.FromArgb(p.Text)),
             new Palette(
-                C("Galapagos_Selected_Fill_Color", dark).ToArgb(),
-                C("Galapagos_Selected_Edge_Color", dark).ToArgb(),
+                DefaultColor("Galapagos_Selected_Fill_Color", dark).ToArgb(),
+                DefaultColor("Galapagos_Selected_Edge_Color", dark).ToArgb(),
                 GH_Skin.palette_pink_selected.Text.ToArgb()));
-        Own(() => GH_Skin.wire_default, v => GH_Skin.wire_default = v, C("Wire_Normal_Color", dark));
-        Own(() => GH_Skin.wire_empty, v => GH_Skin.wire_empty = v, C("Wire_Empty_Color", dark));
-        Own(() => GH_Skin.wire_selected_a, v => GH_Skin.wire_selected_a = v, C("Wire_Selected_Start_Color", dark));
-        Own(() => GH_Skin.wire_selected_b, v => GH_Skin.wire_selected_b = v, C("Wire_Selected_End_Color", dark));
-        Own(() => GH_Skin.panel_back, v => GH_Skin.panel_back = v, C("Panel_Default_Color", dark));
-        Own(() => GH_Skin.group_back, v => GH_Skin.group_back = v, C("Group_Default_Color", dark));
-        Own(() => GH_Skin.canvas_back, v => GH_Skin.canvas_back = v, C("Canvas_Background_Color", dark));
-        Own(() => GH_Skin.canvas_grid, v => GH_Skin.canvas_grid = v, C("Canvas_Gridline_Color", dark));
-        Own(() => GH_Skin.canvas_edge, v => GH_Skin.canvas_edge = v, C("Canvas_Edge_Color", dark));
-        Own(() => GH_Skin.canvas_shade, v => GH_Skin.canvas_shade = v, C("Canvas_Shadow_Color", dark));
-        Own(() => GH_Skin.canvas_mono_color, v => GH_Skin.canvas_mono_color = v, C("Monochromatic_Color", dark));
+        Own(() => GH_Skin.wire_default, v => GH_Skin.wire_default = v, DefaultColor("Wire_Normal_Color", dark));
+        Own(() => GH_Skin.wire_empty, v => GH_Skin.wire_empty = v, DefaultColor("Wire_Empty_Color", dark));
+        Own(() => GH_Skin.wire_selected_a, v => GH_Skin.wire_selected_a = v, DefaultColor("Wire_Selected_Start_Color", dark));
+        Own(() => GH_Skin.wire_selected_b, v => GH_Skin.wire_selected_b = v, DefaultColor("Wire_Selected_End_Color", dark));
+        Own(() => GH_Skin.panel_back, v => GH_Skin.panel_back = v, DefaultColor("Panel_Default_Color", dark));
+        Own(() => GH_Skin.group_back, v => GH_Skin.group_back = v, DefaultColor("Group_Default_Color", dark));
+        Own(() => GH_Skin.canvas_back, v => GH_Skin.canvas_back = v, DefaultColor("Canvas_Background_Color", dark));
+        Own(() => GH_Skin.canvas_grid, v => GH_Skin.canvas_grid = v, DefaultColor("Canvas_Gridline_Color", dark));
+        Own(() => GH_Skin.canvas_edge, v => GH_Skin.canvas_edge = v, DefaultColor("Canvas_Edge_Color", dark));
+        Own(() => GH_Skin.canvas_shade, v => GH_Skin.canvas_shade = v, DefaultColor("Canvas_Shadow_Color", dark));
+        Own(() => GH_Skin.canvas_mono_color, v => GH_Skin.canvas_mono_color = v, DefaultColor("Monochromatic_Color", dark));
         // Grid spacing and shadow size are fixed numbers, the same in light and dark mode.
         Own(() => GH_Skin.canvas_grid_col, v => GH_Skin.canvas_grid_col = v, CanvasStyleDefaults.GridWidth);
         Own(() => GH_Skin.canvas_grid_row, v => GH_Skin.canvas_grid_row = v, CanvasStyleDefaults.GridHeight);
