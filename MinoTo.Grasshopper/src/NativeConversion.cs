@@ -53,14 +53,14 @@ public static class NativeConversion
     {
         // Hidden inputs are shown briefly so their persistent data can be written, then hidden
         // again, leaving the visible input set as it was.
-        bool was = c.IsInputVisible(name);
-        if (!was) c.SetInputVisible(name, true);
+        bool wasVisible = c.IsInputVisible(name);
+        if (!wasVisible) c.SetInputVisible(name, true);
         var p = c.Params.Input.First(p => p.Name == name);
         switch (p) { case Param_String s: s.PersistentData.Clear(); s.PersistentData.Append(new GH_String((string)value)); break;
                      case Param_Number n: n.PersistentData.Clear(); n.PersistentData.Append(new GH_Number(Convert.ToDouble(value))); break;
                      case Param_Integer i: i.PersistentData.Clear(); i.PersistentData.Append(new GH_Integer(Convert.ToInt32(value))); break;
                      case Param_Boolean b: b.PersistentData.Clear(); b.PersistentData.Append(new GH_Boolean((bool)value)); break; }
-        if (!was) c.SetInputVisible(name, false);
+        if (!wasVisible) c.SetInputVisible(name, false);
     }
     public static WidgetComponent Create(IGH_DocumentObject source)
     {
@@ -156,14 +156,14 @@ public static class NativeConversion
         document.AddObject(target, false, int.MaxValue);
         foreach (var o in dashboards)
         {
-            bool wasBefore = o.State.NativeInputs.Remove(source.InstanceGuid.ToString());
+            bool wasPublished = o.State.NativeInputs.Remove(source.InstanceGuid.ToString());
             // When a dashboard has no explicit widget list yet, one is built from the existing
             // widgets minus the new target, so adding the target never makes it join dashboards it
             // did not belong to.
             o.State.WidgetIds ??= [.. document.Objects.OfType<WidgetComponent>().Where(c => c is not DashboardComponent && c != target).Select(c => c.InstanceGuid.ToString())];
             // The target joins a dashboard's widget list only if the native control was one of
             // that dashboard's native inputs.
-            if (wasBefore) o.State.WidgetIds.Add(target.InstanceGuid.ToString());
+            if (wasPublished) o.State.WidgetIds.Add(target.InstanceGuid.ToString());
             // Placement is moved from the old instance id to the new one, so the dashboard layout
             // keeps the widget where the native control sat.
             if (o.State.Layout.Widgets.Remove(source.InstanceGuid.ToString(), out var placement)) o.State.Layout.Widgets[target.InstanceGuid.ToString()] = placement;

@@ -21,7 +21,7 @@ public static class Session {
     private static readonly Dictionary<string, string> results = new();
     private static readonly Dictionary<Guid, GH_Document> newContainers = new();
     private static readonly Queue<Command> pickerRequests = new();
-    private static bool lastEnabled, pathDialogOpen;
+    private static bool lastEnabled, pickerOpen;
     private static readonly HashSet<Guid> tabUpdates = new();
     private static readonly HashSet<Guid> interfaceUpdates = new();
     private static readonly HashSet<ButtonComponent> resets = new();
@@ -738,7 +738,7 @@ public static class Session {
 
     private static void OnPickerIdle(object? sender, EventArgs args) {
         // One native picker at a time.
-        if (pathDialogOpen || !pickerRequests.TryDequeue(out Command? command)) return;
+        if (pickerOpen || !pickerRequests.TryDequeue(out Command? command)) return;
         if (command.Type == "pickGeometry") OpenGeometryPicker(command);
         else OpenPathDialog(command);
     }
@@ -754,7 +754,7 @@ public static class Session {
             var pick = HostLink.PickGeometry ?? throw new InvalidDataException("Native geometry picker is unavailable.");
             // The native pane is owned by Rhino. Revalidated IDs are authoritative if the user moves
             // the Studio widget between the snapshot and Rhino selection completion.
-            pathDialogOpen = true;
+            pickerOpen = true;
             GeometrySelection? selection = pick(docId);
             // The native selection loop can let the document switch, so the active document is
             // resolved again before revalidating.
@@ -773,7 +773,7 @@ public static class Session {
             Schedule();
         } catch (Exception ex) {
             Reply(c.MessageId, "rejected", ex.Message);
-        } finally { pathDialogOpen = false; }
+        } finally { pickerOpen = false; }
     }
 
     internal static void ScheduleGeometryRefresh(GH_Component picker, Action completed) {
@@ -798,7 +798,7 @@ public static class Session {
             if (!picker.ConfigurationAvailable || (c.DashboardId != null && !TargetInDashboard(c)))
                 throw new InvalidDataException("Picker is no longer available in this panel.");
             var pick = HostLink.PickPath ?? throw new InvalidDataException("Native picker host is unavailable.");
-            pathDialogOpen = true;
+            pickerOpen = true;
             string? selection = pick(new(picker.Folder, picker.View.Value as string ?? "", picker.View.ExtensionFilter));
             OnIdle(null, EventArgs.Empty);
             Protocol.ValidateContext(c, session, generation, revision, TargetExists(c.ComponentId), GH_Document.EnableSolutions && doc?.Enabled == true);
@@ -812,7 +812,7 @@ public static class Session {
             pending.AddLast(new Pending(c with { Payload = JsonSerializer.SerializeToElement(new { value = selection }) }));
             Schedule();
         } catch (Exception ex) { Reply(c.MessageId, "rejected", ex.Message); }
-        finally { pathDialogOpen = false; }
+        finally { pickerOpen = false; }
     }
 
     private static string? ChildKey(Command c) =>

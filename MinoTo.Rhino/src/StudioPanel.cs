@@ -96,9 +96,9 @@ public sealed partial class StudioPanel : System.Windows.Forms.UserControl
                 throw new System.IO.FileNotFoundException("Packaged UI is missing. Reinstall MinoTo.");
             }
             var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var logsRoot = System.IO.Path.Combine(localAppData, "Eldato", "MinoTo");
-            var prepared = UiBundle.Prepare(bundle, System.IO.Path.Combine(logsRoot, "UiBundles"));
-            var userData = System.IO.Path.Combine(logsRoot, "WebView2");
+            var dataRoot = System.IO.Path.Combine(localAppData, "Eldato", "MinoTo");
+            var prepared = UiBundle.Prepare(bundle, System.IO.Path.Combine(dataRoot, "UiBundles"));
+            var userData = System.IO.Path.Combine(dataRoot, "WebView2");
             // All panels share one user data folder under local app data.
             var environment = await CoreWebView2Environment.CreateAsync(null, userData);
             await browser.EnsureCoreWebView2Async(environment);

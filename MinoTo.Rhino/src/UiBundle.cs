@@ -11,16 +11,16 @@ static class UiBundle
         var files = Directory.GetFiles(source, "*", SearchOption.AllDirectories)
             .OrderBy(p => Path.GetRelativePath(source,p), StringComparer.Ordinal).ToArray();
         if (!File.Exists(Path.Combine(source,"index.html"))) throw new FileNotFoundException("Packaged UI is missing. Reinstall MinoTo.");
-        using var h = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
         var loaded = files.Select(file => (Path.GetRelativePath(source,file), File.ReadAllBytes(file))).ToArray();
         foreach (var item in loaded)
         {
             // The path is normalized to forward slashes and terminated by a NUL byte, so "a/bc"
             // plus "d" cannot hash like "a/b" plus "cd".
-            h.AppendData(System.Text.Encoding.UTF8.GetBytes(item.Item1.Replace('\\','/')+"\0"));
-            h.AppendData(System.Security.Cryptography.SHA256.HashData(item.Item2));
+            hash.AppendData(System.Text.Encoding.UTF8.GetBytes(item.Item1.Replace('\\','/')+"\0"));
+            hash.AppendData(System.Security.Cryptography.SHA256.HashData(item.Item2));
         }
-        var key = Convert.ToHexString(h.GetHashAndReset()).ToLowerInvariant();
+        var key = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
         Directory.CreateDirectory(cache);
         var output = Path.Combine(cache,key);
         if (!Directory.Exists(output))
