@@ -42,7 +42,7 @@ public static class ChoiceLiterals
     }
 }
 
-/// <summary>Aligned scalar values, labels and optional PHOSPHOR icon ids. Missing labels
+/// <summary>Aligned scalar values, labels and optional Lucide icon names. Missing labels
 /// come from value text; blank icon entries show no icon and keep the entries aligned.</summary>
 public static class Choices
 {

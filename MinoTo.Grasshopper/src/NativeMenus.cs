@@ -132,7 +132,7 @@ namespace MinoTo.Grasshopper
             var location = e.ControlLocation;
             // The menu is shown on a later message-loop turn so the mouse-down handling finishes
             // first. By then the canvas may be disposed, switched to another document, or the
-            // object deleted, which line 114 checks before showing.
+            // object deleted, which is checked before showing.
             canvas.BeginInvoke(new Action(() =>
             {
                 if (canvas.IsDisposed || !ReferenceEquals(canvas.Document, document) || document?.Objects.Contains(obj) != true) return;
